@@ -1,0 +1,7 @@
+namespace AlveNix.Cag.Core.Agent
+{
+	public static class UIBrandManager
+	{
+		public static UIBrand Current { get; } = new UIBrand (Environment.GetBrandDir ());
+	}
+}
