@@ -7,6 +7,7 @@ namespace Tray_Mac
 	{
 		static void Main (string[] args)
 		{
+			NSApplication.Init ();
 			var controller = new NSWindowController ("SupportRequestWindow");
 			((SupportRequestWindow) controller.Window).SetGuiService (new GuiService (args.Length > 0 ? args [0] : "http://localhost:8765/"));
 			controller.ShowWindow (controller);

@@ -539,9 +539,9 @@ namespace Tray_Mac
 		bool CheckRequiredFields()
 		{
 			Dictionary<NSTextField,bool> required = new Dictionary<NSTextField, bool> ();
-			required.Add (textDescription, branding?.TicketDescriptionOptions?.ToLowerInvariant()?.Equals (OptionsMandatory, StringComparison.OrdinalIgnoreCase) ?? false);
+			required.Add (textDescription, branding?.TicketDescriptionOptions?.ToLowerInvariant()?.Equals (OptionsMandatory, StringComparison.OrdinalIgnoreCase) ?? true);
 			required.Add (textEmail, branding?.TicketEmailOptions?.ToLowerInvariant()?.Equals (OptionsMandatory, StringComparison.OrdinalIgnoreCase) ?? false);
-			required.Add (textName, branding?.TicketNameOptions?.ToLowerInvariant()?.Equals (OptionsMandatory, StringComparison.OrdinalIgnoreCase) ?? false);
+			required.Add (textName, branding?.TicketNameOptions?.ToLowerInvariant()?.Equals (OptionsMandatory, StringComparison.OrdinalIgnoreCase) ?? true);
 			required.Add (textPhoneNumber, branding?.TicketPhoneOptions?.ToLowerInvariant()?.Equals (OptionsMandatory, StringComparison.OrdinalIgnoreCase) ?? false);
 			required.Add (textSummary, true);
 
@@ -630,6 +630,7 @@ namespace Tray_Mac
 						}
 					} 
 					catch (Exception) { 
+						throw;
 					}
 				};
 

@@ -17,6 +17,10 @@ namespace AppKit
 
 		public static NSApplication SharedApplication { get; } = new NSApplication ();
 
+		public static void Init ()
+		{
+		}
+
 		// one command a line for the window shown last and not closed, until the input ends:
 		// set NAME TEXT, select NAME N, click NAME, show
 		public void Run ()

@@ -17,11 +17,12 @@ namespace Tray_Mac.Tests
 	{
 		const string Agent = "http://localhost:18765/";
 
-		static StringWriter Run (string commands, string screenshot = null)
+		static StringWriter Run (string commands, string screenshot = null, string agent = Agent)
 		{
+			NSApplication.Init ();
 			var controller = new NSWindowController ("SupportRequestWindow");
 			var window = (SupportRequestWindow) controller.Window;
-			window.SetGuiService (new GuiService (Agent));
+			window.SetGuiService (new GuiService (agent));
 			if (screenshot != null) {
 				window.AddScreenshot (screenshot);
 			}
@@ -138,6 +139,14 @@ namespace Tray_Mac.Tests
 			Assert.Contains ("textName NSTextField {0, 0, 440, 24} \"Ann Lee\"", next);
 			Assert.Contains ("textEmail NSTextField {0, 0, 440, 24} \"ann@example.com\"", next);
 			Assert.Contains ("textPhoneNumber NSTextField {0, 0, 440, 24} \"555 0100\"", next);
+		}
+
+		[Fact]
+		public void NoConfirmationWhenTheAgentCannotBeReached ()
+		{
+			StringWriter output = Run ("set textSummary Printer broken\nset textDescription It jams\nset textName Ann Lee\nset textEmail ann@example.com\nclick btnSubmit\n", agent: "http://localhost:18766/");
+
+			Assert.False (SpinWait.SpinUntil (() => output.ToString ().Contains ("Alert"), 3000));
 		}
 
 		[Fact]
