@@ -262,28 +262,28 @@ namespace Tray_Mac
 			}
 
 			// set submit button color/text color
-			string color1 = "518BC9";
+			string buttonColor = "518BC9";
 
             if (branding.TicketSubmitButtonColor != null)
-                   color1 = branding.TicketSubmitButtonColor;
+                   buttonColor = branding.TicketSubmitButtonColor;
 			
             try {
-                int red = Convert.ToInt32(color1.Substring(0, 2), 16);
-                int green = Convert.ToInt32(color1.Substring(2, 2), 16);
-                int blue = Convert.ToInt32(color1.Substring(4, 2), 16);
+                int red = Convert.ToInt32(buttonColor.Substring(0, 2), 16);
+                int green = Convert.ToInt32(buttonColor.Substring(2, 2), 16);
+                int blue = Convert.ToInt32(buttonColor.Substring(4, 2), 16);
                 btnSubmit.Cell.BackgroundColor = NSColor.FromRgb(red, green, blue);
                 btnSubmit.Cell.Bordered = false;
             }
             catch (Exception) { }
 
-            string color3 = "FFFFFF";
+            string buttonTextColor = "FFFFFF";
             if (branding.TicketSubmitButtonTextColor != null)
-                color3 = branding.TicketSubmitButtonTextColor;
+                buttonTextColor = branding.TicketSubmitButtonTextColor;
 
             try {
-                int red = Convert.ToInt32(color3.Substring(0, 2), 16);
-                int green = Convert.ToInt32(color3.Substring(2, 2), 16);
-                int blue = Convert.ToInt32(color3.Substring(4, 2), 16);
+                int red = Convert.ToInt32(buttonTextColor.Substring(0, 2), 16);
+                int green = Convert.ToInt32(buttonTextColor.Substring(2, 2), 16);
+                int blue = Convert.ToInt32(buttonTextColor.Substring(4, 2), 16);
 
                 NSMutableAttributedString title = new NSMutableAttributedString(btnSubmit.Title);
                 NSRange titleRange = new NSRange(0, title.Length);
