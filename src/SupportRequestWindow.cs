@@ -311,7 +311,7 @@ namespace Tray_Mac
 			boxScreenshots.Hidden = branding?.TicketScreenshotOptions?.ToLowerInvariant().Equals(OptionsHide, StringComparison.OrdinalIgnoreCase) ?? false;
 
 			int yIndex = 50; // 50px allowance
-			int yOffset = 20;
+			int xOffset = 20;
 			int spacing = 0;
 
 			List<NSBox> boxes = new List<NSBox> { boxScreenshots, boxPhoneNumber, boxEmail, boxName, boxImpact, boxUrgency, boxDetails, boxSummary };
@@ -319,7 +319,7 @@ namespace Tray_Mac
 			foreach (NSBox box in boxes) {
 				if (!box.Hidden) {
 					yIndex += spacing;
-					CGPoint origin = new CGPoint (yOffset, yIndex);
+					CGPoint origin = new CGPoint (xOffset, yIndex);
 					box.SetFrameOrigin (origin);
 					yIndex += (int)box.Frame.Height;
 				}
@@ -327,7 +327,7 @@ namespace Tray_Mac
 
 			yIndex += spacing;
 
-			CGPoint imgFormLogoOrigin = new CGPoint (yOffset, yIndex);
+			CGPoint imgFormLogoOrigin = new CGPoint (xOffset, yIndex);
 			imgFormLogo.SetFrameOrigin (imgFormLogoOrigin);
 			yIndex += 20; // allowance for height/spacing calculations
 			yIndex += (int)imgFormLogo.Frame.Height;
@@ -336,12 +336,12 @@ namespace Tray_Mac
 
 			foreach (NSBox box in boxes) {
 				if (!box.Hidden) {
-					CGPoint newOrigin = new CGPoint (yOffset, box.Frame.Y + verticalOffset);
+					CGPoint newOrigin = new CGPoint (xOffset, box.Frame.Y + verticalOffset);
 					box.SetFrameOrigin (newOrigin);
 				}
 			}
-			btnSubmit.SetFrameOrigin (new CGPoint (yOffset-5, btnSubmit.Frame.Y + verticalOffset));
-			imgFormLogo.SetFrameOrigin (new CGPoint (yOffset, imgFormLogo.Frame.Y + verticalOffset));
+			btnSubmit.SetFrameOrigin (new CGPoint (xOffset-5, btnSubmit.Frame.Y + verticalOffset));
+			imgFormLogo.SetFrameOrigin (new CGPoint (xOffset, imgFormLogo.Frame.Y + verticalOffset));
 
 			SetFrame (new CGRect (Frame.X, Frame.Y, Frame.Width, yIndex), true);
 		}
