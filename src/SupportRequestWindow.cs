@@ -457,10 +457,10 @@ namespace Tray_Mac
 				if (fileInfo.Length > 5 * 1024 * 1024) {
 					NSAlert alert = new NSAlert();
 
-					if ( (AlveNix.Cag.Core.Agent.UIBrandManager.Current?.PrimaryLogo != null) || (AlveNix.Cag.Core.Agent.UIBrandManager.Current.PrimaryIcon != null) )
+					if ( (UIBrandManager.Current?.PrimaryLogo != null) || (UIBrandManager.Current.PrimaryIcon != null) )
 					{
-						alert.Icon = (AlveNix.Cag.Core.Agent.UIBrandManager.Current?.PrimaryLogo != null) ? ImageManipulation.ImageToNSImage (AlveNix.Cag.Core.Agent.UIBrandManager.Current?.PrimaryLogo, 176, 176)
-							: ImageManipulation.IconToNSImage (AlveNix.Cag.Core.Agent.UIBrandManager.Current?.PrimaryIcon, 176, 176);
+						alert.Icon = (UIBrandManager.Current?.PrimaryLogo != null) ? ImageManipulation.ImageToNSImage (UIBrandManager.Current?.PrimaryLogo, 176, 176)
+							: ImageManipulation.IconToNSImage (UIBrandManager.Current?.PrimaryIcon, 176, 176);
 					}
 
 					alert.AddButton (Localization.LocStr ("generic.close", ""));
@@ -604,17 +604,17 @@ namespace Tray_Mac
 						string filename1 = String.Empty, filename2 = String.Empty, filename3 = String.Empty;
 
 						if (imagePaths.Count > 0) {
-							file1 = System.IO.File.ReadAllBytes(imagePaths [0]);
+							file1 = File.ReadAllBytes(imagePaths [0]);
 							filename1 = Path.GetFileName (imagePaths [0]);
 						}
 
 						if (imagePaths.Count > 1) {
-							file2 = System.IO.File.ReadAllBytes (imagePaths [1]);
+							file2 = File.ReadAllBytes (imagePaths [1]);
 							filename2 = Path.GetFileName (imagePaths [1]);
 						}
 
 						if (imagePaths.Count > 2) {
-							file3 = System.IO.File.ReadAllBytes (imagePaths [2]);
+							file3 = File.ReadAllBytes (imagePaths [2]);
 							filename3 = Path.GetFileName (imagePaths [2]);
 						}
 
